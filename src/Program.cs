@@ -114,7 +114,7 @@ internal static class Program
         ZipFile.ExtractToDirectory(
             archivePath,
             TargetDirectory,
-            overwriteFiles: true);
+            true);
 
         File.Delete(archivePath);
         // Settings are migrated before the marker is written, so a failed migration makes the next
