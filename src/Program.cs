@@ -49,7 +49,7 @@ internal static class Program
                     // The extraction runs off the UI thread while this loop pumps messages every
                     // 50 ms so the progress window keeps painting; the loop ends when the task
                     // completes, whether it succeeded or failed.
-                    while (!extraction.Wait(50))
+                    while (!((IAsyncResult)extraction).AsyncWaitHandle.WaitOne(50))
                     {
                         Application.DoEvents();
                     }
