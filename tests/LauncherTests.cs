@@ -79,7 +79,7 @@ public class LauncherTests : IDisposable
             var folder = Path.Combine(InstallRoot, name);
             foreach (var item in items)
             {
-                var file = item.StartsWith("gui") && !item.Contains('.')
+                var file = !item.Contains('.')
                     ? Path.Combine(folder, item, "nested", "state.txt")
                     : Path.Combine(folder, item);
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
