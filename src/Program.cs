@@ -151,7 +151,16 @@ internal static class Program
                 // extra files.
                 if (Directory.Exists(source_dir) && !Directory.Exists(destination))
                 {
-                    CopyDirectory(source_dir, destination);
+                    try
+                    {
+                        CopyDirectory(source_dir, destination);
+                    }
+                    catch
+                    {
+                        // A partly copied folder is removed, so the retry copies it again as a whole.
+                        Directory.Delete(destination, true);
+                        throw;
+                    }
                 }
             }
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using Xunit;
 
 public class LauncherTests : IDisposable
@@ -28,6 +29,27 @@ public class LauncherTests : IDisposable
         var output = launcher.StandardOutput.ReadToEnd();
         launcher.WaitForExit();
         return (launcher.ExitCode, output);
+    }
+
+    private int RunClosingMessageBoxes()
+    {
+        using var launcher = Start();
+        // Presses Return on each window named StarBoat until the launcher exits: the message box
+        // closes on it.
+        for (var tries = 0; !launcher.WaitForExit(500) && tries < 120; tries++)
+        {
+            using var search = Process.Start(new ProcessStartInfo("xdotool", "search --name ^StarBoat$")
+            {
+                RedirectStandardOutput = true
+            })!;
+            foreach (var window in search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                Process.Start("xdotool", $"key --window {window} Return")!.WaitForExit();
+            }
+        }
+
+        Assert.True(launcher.HasExited);
+        return launcher.ExitCode;
     }
 
     private void AssertClientStarted((int ExitCode, string Output) run)
@@ -101,27 +123,28 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void UnpackRetryCarriesOverAFolderWhoseCopyFailedMidway()
+    {
+        var configs = Path.Combine(InstallRoot, "app", "guiConfigs");
+        Directory.CreateDirectory(Path.Combine(configs, "nested"));
+        File.WriteAllText(Path.Combine(configs, "nested", "state.txt"), "app");
+        // A socket can't be opened for copying, so the copy fails before it reaches nested/.
+        using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        socket.Bind(new UnixDomainSocketEndPoint(Path.Combine(configs, "locked.json")));
+        Assert.Equal(1, RunClosingMessageBoxes());
+        File.Delete(Path.Combine(configs, "locked.json"));
+
+        AssertClientStarted(Run());
+
+        Assert.Equal("app", File.ReadAllText(Path.Combine(Target, "guiConfigs", "nested", "state.txt")));
+    }
+
+    [Fact]
     public void FailureShowsAMessageBoxAndExitsWithOne()
     {
         File.WriteAllText(InstallRoot, "");
 
-        using var launcher = Start();
-        // Presses Return on each window named StarBoat until the launcher exits: the message box
-        // closes on it.
-        for (var tries = 0; !launcher.WaitForExit(500) && tries < 120; tries++)
-        {
-            using var search = Process.Start(new ProcessStartInfo("xdotool", "search --name ^StarBoat$")
-            {
-                RedirectStandardOutput = true
-            })!;
-            foreach (var window in search.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries))
-            {
-                Process.Start("xdotool", $"key --window {window} Return")!.WaitForExit();
-            }
-        }
-
-        Assert.True(launcher.HasExited);
-        Assert.Equal(1, launcher.ExitCode);
+        Assert.Equal(1, RunClosingMessageBoxes());
         Assert.False(File.Exists(Marker));
     }
 }
