@@ -34,9 +34,17 @@ internal static class Program
             // The mutex is named after the payload id, so only launchers carrying the same payload
             // wait on each other; a different build unpacks into its own folder and does not block
             // here. The two-minute wait covers a slow first extraction by another instance.
-            if (!mutex.WaitOne(TimeSpan.FromMinutes(2)))
+            try
             {
-                throw new InvalidOperationException("Another StarBoat update is in progress.");
+                if (!mutex.WaitOne(TimeSpan.FromMinutes(2)))
+                {
+                    throw new InvalidOperationException("Another StarBoat update is in progress.");
+                }
+            }
+            catch (AbandonedMutexException)
+            {
+                // A launcher killed while holding the mutex hands it on to this one; the extraction
+                // check below still finds an unpack it left unfinished by the missing marker.
             }
 
             try
