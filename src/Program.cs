@@ -153,15 +153,15 @@ internal static class Program
         {
             foreach (var directoryName in new[] { "guiConfigs", "guiLogs" })
             {
-                var source_dir = Path.Combine(source, directoryName);
+                var sourceDirectory = Path.Combine(source, directoryName);
                 var destination = Path.Combine(TargetDirectory, directoryName);
                 // A folder already in the target is skipped as a whole, even if the source has
                 // extra files.
-                if (Directory.Exists(source_dir) && !Directory.Exists(destination))
+                if (Directory.Exists(sourceDirectory) && !Directory.Exists(destination))
                 {
                     try
                     {
-                        CopyDirectory(source_dir, destination);
+                        CopyDirectory(sourceDirectory, destination);
                     }
                     catch
                     {
@@ -174,11 +174,11 @@ internal static class Program
 
             foreach (var fileName in new[] { "guiNConfig.json", "guiNDB.db" })
             {
-                var source_file = Path.Combine(source, fileName);
+                var sourceFile = Path.Combine(source, fileName);
                 var destination = Path.Combine(TargetDirectory, fileName);
-                if (File.Exists(source_file) && !File.Exists(destination))
+                if (File.Exists(sourceFile) && !File.Exists(destination))
                 {
-                    File.Copy(source_file, destination);
+                    File.Copy(sourceFile, destination);
                 }
             }
         }
