@@ -166,7 +166,11 @@ internal static class Program
                     catch
                     {
                         // A partly copied folder is removed, so the retry copies it again as a whole.
-                        Directory.Delete(destination, true);
+                        // A folder that was never created is left alone, so the copy's own error is shown.
+                        if (Directory.Exists(destination))
+                        {
+                            Directory.Delete(destination, true);
+                        }
                         throw;
                     }
                 }
